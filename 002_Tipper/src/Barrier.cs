@@ -1,5 +1,6 @@
 using System;
 using PSSCommon;
+using static Tipper.Assets;
 using Sce.PlayStation.Core.Graphics;
 using Sce.PlayStation.Core;
 using Sce.PlayStation.Core.Audio;

@@ -2080,8 +2080,8 @@ namespace Tipper
 					if (LocalisationManager.currentLanguage == "Japanese")
 						fontSmall.IncreaseSpacing(-3);
 					
-					rbx = DisplayManager.MainDisplayWidth/2 + 64;
-					rby = DisplayManager.MainDisplayHeight/2 + 60;
+					float rbx = DisplayManager.MainDisplayWidth/2 + 64;
+					float rby = DisplayManager.MainDisplayHeight/2 + 60;
 					
 					Draw2DTexture(rbx - 64/2, rby - 96/2, 64, 96, Assets.Common.FEBarTextures[50], 0xFFFFFFFF);
 					

@@ -802,6 +802,89 @@ namespace Tipper
 			}
 		}
 
+		/// <summary>
+		/// How far the slider at mat may move back (x_min, at most 0) and on (x_max, at least 0) along
+		/// its AxisX: another slider on the same layer and line may not be overlapped, open slots may
+		/// not leave the grid (HoleXMin and HoleXMax hold that limit), and a ball in a slot is not
+		/// carried across a barrier on the same layer.
+		/// </summary>
+		public virtual void GetSliderMovementBounds(Matrix4 mat, out float x_min, out float x_max)
+		{
+			x_min = -100.0f;
+			x_max = 100.0f;
+			AdjacentExplodingSliderLeft = null;
+			AdjacentExplodingSliderRight = null;
+			Vector3 axis = mat.AxisX, across = mat.AxisY;
+			float half = Level.SlotWidth * 0.5f;
+			float end = Level.SlotWidth * (Length - 0.5f);
+
+			HoleXMin = -100.0f;
+			HoleXMax = 100.0f;
+			for (int i = 0; i < Length; i++)
+			{
+				if (!Slots[i].Open)
+					continue;
+				Vector3 p = mat.AxisW + axis * (i * Level.SlotWidth);
+				// The grid's cells run from x = 0 to GridWidth-1 and y = 0 down to -(GridHeight-1).
+				LimitToRange(p.X, axis.X, 0, (Settings.GridWidth - 1) * Settings.GridCellSize);
+				LimitToRange(p.Y, axis.Y, -(Settings.GridHeight - 1) * Settings.GridCellSize, 0);
+			}
+			x_min = Math.Max(x_min, HoleXMin);
+			x_max = Math.Min(x_max, HoleXMax);
+
+			foreach (Entity E in World.AllEntities)
+			{
+				GameSlider S = E as GameSlider;
+				if (S != null && S != this && !S.ShouldDie && S.InFront == InFront && Math.Abs(S.Matrix.AxisX.Dot(axis)) > 0.5f
+					&& Math.Abs((S.Matrix.AxisW - mat.AxisW).Dot(across)) < half)
+				{
+					// The other slider's extent along this axis, from its two end slots.
+					float a = (S.Matrix.AxisW - mat.AxisW).Dot(axis);
+					float b = (S.Matrix.AxisW + S.Matrix.AxisX * (Level.SlotWidth * (S.Length - 1)) - mat.AxisW).Dot(axis);
+					float lo = Math.Min(a, b) - half, hi = Math.Max(a, b) + half;
+					if (lo >= end - 0.01f && lo - end < x_max)
+					{
+						x_max = lo - end;
+						AdjacentExplodingSliderRight = S.Exploding ? S : null;
+					}
+					else if (hi <= -half + 0.01f && hi + half > x_min)
+					{
+						x_min = hi + half;
+						AdjacentExplodingSliderLeft = S.Exploding ? S : null;
+					}
+				}
+				Barrier B = E as Barrier;
+				if (B != null && B.InFront == InFront && Math.Abs(B.Matrix.AxisX.Dot(axis)) > 0.5f)
+				{
+					for (int i = 0; i < Length; i++)
+					{
+						if (Slots[i].Occupant == null)
+							continue;
+						Vector3 d = B.Matrix.AxisW - (mat.AxisW + axis * (i * Level.SlotWidth));
+						if (Math.Abs(d.Dot(B.Matrix.AxisY)) >= half)
+							continue;
+						float f = d.Dot(axis);
+						if (f > 0)
+							x_max = Math.Min(x_max, f - half);
+						else
+							x_min = Math.Max(x_min, f + half);
+					}
+				}
+			}
+			x_min = Math.Min(0, x_min);
+			x_max = Math.Max(0, x_max);
+		}
+
+		/// <summary>Narrows HoleXMin/HoleXMax so coordinate c, moving by d a unit along the axis, stays in [lo, hi].</summary>
+		private void LimitToRange(float c, float d, float lo, float hi)
+		{
+			if (Math.Abs(d) < 0.5f)
+				return;
+			float t1 = (lo - c) / d, t2 = (hi - c) / d;
+			HoleXMin = Math.Max(HoleXMin, Math.Min(t1, t2));
+			HoleXMax = Math.Min(HoleXMax, Math.Max(t1, t2));
+		}
+
 		public int GetSlotForPoint(ref Sce.PlayStation.Core.Vector3 point)
 		{
 			Sce.PlayStation.Core.Matrix4 inverse_mat = Matrix.Inverse();

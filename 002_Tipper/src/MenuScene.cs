@@ -42,7 +42,7 @@ namespace Tipper
 			ws = WidescreenBars.BarsForAspectRatio( 960, 544 );
 			World.Add(ws);
 			
-			BG = new Background( ws );
+			BG = new Background( ws, null );
 			World.Add( BG );
 			BGGrey = new Background( ws, Assets.Common.BackgroundTextureGrey );
 			BGGrey.Light = 0.0f;
@@ -615,13 +615,13 @@ namespace Tipper
 						}
 					}
 					
-					if(core_levels_awarded[(int)GameData.MedalColour.none] > 0)
+					if(core_levels_awarded[(int)GameData.MedalType.None] > 0)
 					{
-						tmp.Description = String.Format(LocalisationManager.Translate("%MENU_LEVELS_COMPLETE%"), (core_levels - core_levels_awarded[(int)GameData.MedalColour.none]).ToString(), core_levels.ToString());
+						tmp.Description = String.Format(LocalisationManager.Translate("%MENU_LEVELS_COMPLETE%"), (core_levels - core_levels_awarded[(int)GameData.MedalType.None]).ToString(), core_levels.ToString());
 					}
 					else
 					{
-						tmp.Description = String.Format(LocalisationManager.Translate("%MENU_GOLD_MEDALS_COUNT%"), (core_levels_awarded[(int)GameData.MedalColour.gold] + bonus_levels_awarded[(int)GameData.MedalColour.gold]).ToString(), (core_levels + bonus_levels).ToString());
+						tmp.Description = String.Format(LocalisationManager.Translate("%MENU_GOLD_MEDALS_COUNT%"), (core_levels_awarded[(int)GameData.MedalType.Gold] + bonus_levels_awarded[(int)GameData.MedalType.Gold]).ToString(), (core_levels + bonus_levels).ToString());
 					}
 				}
 			}
@@ -1334,16 +1334,16 @@ namespace Tipper
 			}
 
 			sliders[0].Name = "%MENU_TIP_BUTTON_OR_TAP%";
-			sliders[0].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.TAP_ANY_SHOOT_AUTO_AIM_FLICK_AIM);
+			sliders[0].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.FlickOrTap);
 			
 			sliders[1].Name = "%MENU_TIP_TAP%";
-			sliders[1].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.FLICK_SHOOT);
+			sliders[1].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.TapBall);
 			
 			sliders[2].Name = "%MENU_TIP_BUTTON%";
-			sliders[2].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.BUTTON_SHOOT);
+			sliders[2].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.Button);
 
 			sliders[3].Name = "%MENU_TIP_FLICK%";
-			sliders[3].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.FLICK_AIM_TAP_SHOOT);
+			sliders[3].LevelIndex = new GameData.StageID(-1, (int)GameData.TipControlType.Flick);
 
 			tmp = new MenuSlider(Matrix4.Translation( 4, -2, -1 ));
 			tmp.SetLength(2);

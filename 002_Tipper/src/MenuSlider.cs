@@ -754,7 +754,7 @@ namespace Tipper
 				}
 			}
 			else
-				PlaySound(left ? SliderSounds.BumpLeft : SliderSounds.BumpRight, false);
+				PlaySound(left ? SliderSounds.HitL : SliderSounds.HitR, false);
 			}
 
 		override public bool NotifyInitialTouch(TouchManager.Touch touch)

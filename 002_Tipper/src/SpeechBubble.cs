@@ -1,6 +1,6 @@
 using PSSCommon;
 using Sce.PlayStation.Core;
-using Assets;
+using static Tipper.Assets;
 using System;
 using Sce.PlayStation.Core.Graphics;
 using System.Collections.Generic;

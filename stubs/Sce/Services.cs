@@ -1,0 +1,68 @@
+// Stand-in for the console's store (Sce.PlayStation.Core.Services.InAppPurchaseDialog), a billing
+// service that can't be had here. It knows the one product the game sells, "UNLOCK", holds no
+// ticket for it, and a purchase ends without payment. Each call runs for one poll of State, then
+// finishes.
+using System.Collections.Generic;
+using Sce.PlayStation.Core.Environment;
+
+namespace Sce.PlayStation.Core.Services
+{
+	public class InAppPurchaseProduct
+	{
+		public string Label { get; internal set; }
+		public bool IsTicketValid { get; internal set; }
+	}
+
+	public class InAppPurchaseDialog
+	{
+		private CommonDialogState state = CommonDialogState.None;
+		private CommonDialogResult pendingResult;
+		private readonly List<InAppPurchaseProduct> products = new List<InAppPurchaseProduct>();
+
+		public CommonDialogResult Result { get; private set; }
+		public bool IsProductInfoComplete { get; private set; }
+		public bool IsTicketInfoComplete { get; private set; }
+		public IEnumerable<InAppPurchaseProduct> ProductList { get { return products; } }
+
+		/// <summary>Running on the first poll after a call, Finished from then on.</summary>
+		public CommonDialogState State
+		{
+			get
+			{
+				CommonDialogState s = state;
+				if (state == CommonDialogState.Running)
+				{
+					state = CommonDialogState.Finished;
+					Result = pendingResult;
+				}
+				return s;
+			}
+		}
+
+		private void Start(CommonDialogResult result)
+		{
+			state = CommonDialogState.Running;
+			pendingResult = result;
+		}
+
+		public void GetProductInfo(string[] labels)
+		{
+			products.Clear();
+			products.Add(new InAppPurchaseProduct { Label = "UNLOCK", IsTicketValid = false });
+			IsProductInfoComplete = true;
+			Start(CommonDialogResult.OK);
+		}
+
+		public void GetTicketInfo()
+		{
+			IsTicketInfoComplete = true;
+			Start(CommonDialogResult.OK);
+		}
+
+		/// <summary>No payment can be taken here: the purchase ends cancelled and no ticket is given.</summary>
+		public void Purchase(string label)
+		{
+			Start(CommonDialogResult.Canceled);
+		}
+	}
+}
