@@ -61,11 +61,29 @@ namespace PSSCommon
 		public static string GetPendingMessage() { return null; }
 	}
 
-	/// <summary>The studio's telemetry server; events go nowhere here yet.</summary>
+	/// <summary>
+	/// The studio's telemetry server, which can't be had: each event is one line of
+	/// /Documents/telemetry.log, the app name then its name=value pairs.
+	/// </summary>
 	public static class TelemetryManager
 	{
-		public static void EnableTelemetry(string appName) { }
-		public static void PostEvent(params string[] keyValuePairs) { }
-		public static void PostEventSync(params string[] keyValuePairs) { }
+		private static string app = "";
+
+		public static void EnableTelemetry(string appName) { app = appName; }
+
+		public static void PostEvent(params string[] keyValuePairs) { PostEventSync(keyValuePairs); }
+
+		/// <summary>Writes the event's line before it returns; it never throws.</summary>
+		public static void PostEventSync(params string[] keyValuePairs)
+		{
+			try
+			{
+				var line = new System.Text.StringBuilder(app);
+				for (int i = 0; i + 1 < keyValuePairs.Length; i += 2)
+					line.Append(' ').Append(keyValuePairs[i]).Append('=').Append(keyValuePairs[i + 1].Replace("\r", "").Replace("\n", "\\n"));
+				File.AppendAllText("/Documents/telemetry.log", line.ToString() + "\n");
+			}
+			catch (Exception) { }
+		}
 	}
 }
