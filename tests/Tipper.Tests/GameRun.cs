@@ -51,7 +51,24 @@ namespace Tipper.Tests
 			}
 		}
 
+		/// <summary>The value of a field in one of the two save copies.</summary>
+		public string Saved(string field, int copy = 1)
+		{
+			string xml = File.ReadAllText(Path.Combine(Documents, "Tipper.gamedata" + copy));
+			var m = System.Text.RegularExpressions.Regex.Match(xml, "<" + field + ">([^<]*)</" + field + ">|<" + field + " />");
+			Assert.True(m.Success, field + " is not in the save");
+			return m.Groups[1].Value;
+		}
+
 		/// <summary>Start-up, the title, then a tap to the main menu.</summary>
 		public const string ToMainMenu = "wait 400\ntap 480 272\nwait 120\n";
+		/// <summary>Main menu: Play, then More.</summary>
+		public const string Play = "tap 150 417\nwait 120\n", More = "tap 740 417\nwait 120\n";
+		/// <summary>More: its bars, and Back, which saves.</summary>
+		public const string SettingsBar = "tap 185 127\nwait 120\n", ResetData = "tap 150 272\nwait 120\n",
+			Language = "tap 185 417\nwait 120\n", Credits = "tap 740 127\nwait 120\n", MoreBack = "tap 800 417\nwait 120\n";
+		/// <summary>From the main menu: the first world's stage 1, won in 3 moves (slide, tip, slide).</summary>
+		public const string WinStageOne = Play + Play + "tap 94 100\nwait 400\ntap 480 272\nwait 60\n"
+			+ "drag 118 127 842 127 40\nwait 60\ntap 841 134\nwait 60\ndrag 866 118 866 430 40\nwait 400\n";
 	}
 }
