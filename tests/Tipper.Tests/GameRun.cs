@@ -67,8 +67,25 @@ namespace Tipper.Tests
 		/// <summary>More: its bars, and Back, which saves.</summary>
 		public const string SettingsBar = "tap 185 127\nwait 120\n", ResetData = "tap 150 272\nwait 120\n",
 			Language = "tap 185 417\nwait 120\n", Credits = "tap 740 127\nwait 120\n", MoreBack = "tap 800 417\nwait 120\n";
-		/// <summary>From the main menu: the first world's stage 1, won in 3 moves (slide, tip, slide).</summary>
-		public const string WinStageOne = Play + Play + "tap 94 100\nwait 400\ntap 480 272\nwait 60\n"
-			+ "drag 118 127 842 127 40\nwait 60\ntap 841 134\nwait 60\ndrag 866 118 866 430 40\nwait 400\n";
+		/// <summary>From the main menu to the first world's stage 1, its welcome dismissed.</summary>
+		public const string StageOne = Play + Play + "tap 94 100\nwait 400\ntap 480 272\nwait 60\n";
+		/// <summary>In stage 1: the back bar 5 cells right, a tap on the ball to tip it, the front bar 2 cells down.</summary>
+		public const string ThreeMoves = "drag 118 127 842 127 40\nwait 60\ntap 841 134\nwait 60\ndrag 866 118 866 430 40\nwait 400\n";
+		/// <summary>The same route in 7 moves: the back bar one cell at a time.</summary>
+		public const string SevenMoves = "drag 118 127 263 127 20\nwait 40\ndrag 263 127 408 127 20\nwait 40\ndrag 408 127 552 127 20\nwait 40\n"
+			+ "drag 552 127 697 127 20\nwait 40\ndrag 697 127 842 127 20\nwait 40\ntap 842 134\nwait 60\ndrag 866 118 866 430 40\nwait 400\n";
+		public const string WinStageOne = StageOne + ThreeMoves;
+		/// <summary>The results' buttons, once they show.</summary>
+		public const string Next = "wait 300\ntap 608 464\nwait 60\n", Retry = "wait 300\ntap 352 464\nwait 400\n", Menu = "wait 300\ntap 480 464\nwait 300\n";
+
+		/// <summary>A save with medals on the first world's first stages, written by the game's own code.</summary>
+		public GameRun WithMedals(int stages)
+		{
+			var data = new GameData();
+			for (int i = 0; i < stages; i++)
+				data.GetStageData(new GameData.StageID(0, i)).Medal = GameData.MedalType.Gold;
+			data.Save(Path.Combine(Documents, "Tipper.gamedata"));
+			return this;
+		}
 	}
 }
