@@ -1,7 +1,11 @@
 // Stand-in for the studio's engine library (PSSCommon): asset sets, the file system's two roots, the
 // level-editor link and telemetry.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 
 namespace PSSCommon
 {
@@ -54,11 +58,52 @@ namespace PSSCommon
 		}
 	}
 
-	/// <summary>The link to the studio's level editor; nothing is sent here yet.</summary>
+	/// <summary>
+	/// The link to the studio's level editor, which can't be had: a listener on the loopback
+	/// address, on the port in TIPPER_EDITOR_PORT (4711 by default). The text of each connection,
+	/// read to its end, is one pending message, such as a stage file.
+	/// </summary>
 	public static class DebugComms
 	{
-		public static void Init() { }
-		public static string GetPendingMessage() { return null; }
+		private static readonly ConcurrentQueue<string> pending = new ConcurrentQueue<string>();
+		private static TcpListener listener;
+
+		public static void Init()
+		{
+			string p = Environment.GetEnvironmentVariable("TIPPER_EDITOR_PORT");
+			int port = string.IsNullOrEmpty(p) ? 4711 : int.Parse(p);
+			try
+			{
+				listener = new TcpListener(IPAddress.Loopback, port);
+				listener.Start();
+			}
+			catch (SocketException e)
+			{
+				Console.WriteLine("Level-editor link not started on port " + port + ": " + e.Message);
+				return;
+			}
+			new Thread(Listen) { IsBackground = true }.Start();
+		}
+
+		static void Listen()
+		{
+			while (true)
+			{
+				try
+				{
+					using (TcpClient client = listener.AcceptTcpClient())
+					using (var reader = new StreamReader(client.GetStream()))
+						pending.Enqueue(reader.ReadToEnd());
+				}
+				catch (IOException) { }
+			}
+		}
+
+		/// <summary>The oldest message not yet handed on, or null.</summary>
+		public static string GetPendingMessage()
+		{
+			return pending.TryDequeue(out string m) ? m : null;
+		}
 	}
 
 	/// <summary>

@@ -16,9 +16,15 @@ namespace Tipper.Tests
 		public string Output { get; private set; }
 		public int ExitCode { get; private set; }
 
-		public GameRun Run(string input, int timeoutSeconds = 120)
+		public string Program = Path.Combine(AppContext.BaseDirectory, "Puzziball.dll");
+		public int EditorPort = 47000 + Environment.ProcessId % 1000;
+
+		public GameRun Run(string input) { return Run(input, null, ""); }
+
+		/// <summary>Types input; where between is given, runs it once the input's last screen listing is out, then types the rest.</summary>
+		public GameRun Run(string input, Action between, string rest)
 		{
-			var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Puzziball.dll"))
+			var psi = new ProcessStartInfo("dotnet", Program)
 			{
 				RedirectStandardInput = true,
 				RedirectStandardOutput = true,
@@ -26,18 +32,33 @@ namespace Tipper.Tests
 				UseShellExecute = false,
 			};
 			psi.Environment["TIPPER_DOCUMENTS"] = Documents;
+			psi.Environment["TIPPER_EDITOR_PORT"] = EditorPort.ToString();
 			using (Process p = Process.Start(psi))
 			{
 				var err = p.StandardError.ReadToEndAsync();
 				p.StandardInput.Write(input);
+				p.StandardInput.Flush();
+				Output = "";
+				if (between != null)
+				{
+					string line;
+					while ((line = p.StandardOutput.ReadLine()) != null && line != "--- end screen ---")
+						Output += line + "\n";
+					between();
+					System.Threading.Thread.Sleep(300);
+				}
+				p.StandardInput.Write(rest);
 				p.StandardInput.Close();
-				Output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(timeoutSeconds * 1000), "the game did not end");
+				Output += p.StandardOutput.ReadToEnd();
+				Assert.True(p.WaitForExit(120000), "the game did not end");
 				ExitCode = p.ExitCode;
 				Output += err.Result;
 			}
 			return this;
 		}
+
+		/// <summary>The telemetry log's lines.</summary>
+		public string Telemetry { get { string f = Path.Combine(Documents, "telemetry.log"); return File.Exists(f) ? File.ReadAllText(f) : ""; } }
 
 		/// <summary>The last screen listing printed.</summary>
 		public string LastScreen
