@@ -1,9 +1,12 @@
 // Stand-in for the console's store (Sce.PlayStation.Core.Services.InAppPurchaseDialog), a billing
 // service that can't be had here. It knows the one product the game sells, "UNLOCK", holds no
 // ticket for it, and a purchase ends without payment. Each call runs for one poll of State, then
-// finishes.
+// finishes. Only a test's own call can change that (TestStore, internal to the tests).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Sce.PlayStation.Core.Environment;
+
+[assembly: InternalsVisibleTo("StoreRun")]
 
 namespace Sce.PlayStation.Core.Services
 {
@@ -11,6 +14,17 @@ namespace Sce.PlayStation.Core.Services
 	{
 		public string Label { get; internal set; }
 		public bool IsTicketValid { get; internal set; }
+	}
+
+	/// <summary>What a test may make of the store; nothing of the program's own can set it.</summary>
+	internal static class TestStore
+	{
+		/// <summary>The ticket is held before the store is asked.</summary>
+		internal static bool HoldsTicket;
+		/// <summary>A purchase is paid, and then the ticket is held.</summary>
+		internal static bool PaysOnPurchase;
+		/// <summary>Every call ends in an error.</summary>
+		internal static bool Fails;
 	}
 
 	public class InAppPurchaseDialog
@@ -42,13 +56,13 @@ namespace Sce.PlayStation.Core.Services
 		private void Start(CommonDialogResult result)
 		{
 			state = CommonDialogState.Running;
-			pendingResult = result;
+			pendingResult = TestStore.Fails ? CommonDialogResult.Error : result;
 		}
 
 		public void GetProductInfo(string[] labels)
 		{
 			products.Clear();
-			products.Add(new InAppPurchaseProduct { Label = "UNLOCK", IsTicketValid = false });
+			products.Add(new InAppPurchaseProduct { Label = "UNLOCK", IsTicketValid = TestStore.HoldsTicket });
 			IsProductInfoComplete = true;
 			Start(CommonDialogResult.OK);
 		}
@@ -62,7 +76,10 @@ namespace Sce.PlayStation.Core.Services
 		/// <summary>No payment can be taken here: the purchase ends cancelled and no ticket is given.</summary>
 		public void Purchase(string label)
 		{
-			Start(CommonDialogResult.Canceled);
+			if (TestStore.PaysOnPurchase)
+				foreach (InAppPurchaseProduct p in products)
+					p.IsTicketValid |= p.Label == label;
+			Start(TestStore.PaysOnPurchase ? CommonDialogResult.OK : CommonDialogResult.Canceled);
 		}
 	}
 }

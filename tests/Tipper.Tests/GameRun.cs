@@ -19,12 +19,14 @@ namespace Tipper.Tests
 		public string Program = Path.Combine(AppContext.BaseDirectory, "Puzziball.dll");
 		public int EditorPort = 47000 + Environment.ProcessId % 1000;
 
+		public string[] Arguments = new string[0];
+
 		public GameRun Run(string input) { return Run(input, null, ""); }
 
 		/// <summary>Types input; where between is given, runs it once the input's last screen listing is out, then types the rest.</summary>
 		public GameRun Run(string input, Action between, string rest)
 		{
-			var psi = new ProcessStartInfo("dotnet", Program)
+			var psi = new ProcessStartInfo("dotnet", Program + " " + string.Join(" ", Arguments))
 			{
 				RedirectStandardInput = true,
 				RedirectStandardOutput = true,
