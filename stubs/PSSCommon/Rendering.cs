@@ -60,11 +60,11 @@ namespace PSSCommon
 			Record(string.Format("quad {0} ({1},{2} {3}x{4})", tex != null ? tex.Name : "-", N(Math.Min(x, x + w)), N(Math.Min(y, y + h)), N(Math.Abs(w)), N(Math.Abs(h))));
 		}
 
-		internal static void RecordText(string text, float x, float y, uint col)
+		internal static void RecordText(string text, float x, float y, uint col, string font)
 		{
 			if ((col >> 24) == 0 || string.IsNullOrEmpty(text))
 				return;
-			Record(string.Format("text \"{0}\" ({1},{2})", text.Replace("\n", "\\n"), N(x), N(y)));
+			Record(string.Format("text \"{0}\" ({1},{2}) {3}", text.Replace("\n", "\\n"), N(x), N(y), font));
 		}
 
 		internal static void RecordModel(string name, Vector3 worldPos)
@@ -196,8 +196,9 @@ namespace PSSCommon
 	public class SimpleFont
 	{
 		private int spacing;
+		private string name;
 
-		public static SimpleFont Load(string path, bool flag, PixelFormat format) { return new SimpleFont(); }
+		public static SimpleFont Load(string path, bool flag, PixelFormat format) { return new SimpleFont { name = Path.GetFileName(path) }; }
 
 		public void IncreaseSpacing(int pixels) { spacing += pixels; }
 		public void Dispose() { }
@@ -214,15 +215,15 @@ namespace PSSCommon
 			return new Vector2(Math.Max(0, longest * (16 + spacing)) * scaleX, lines.Length * 32 * scaleY);
 		}
 
-		public void DrawText(string s, float x, float y, float z, uint colour, float scale) { Renderer.RecordText(s, x, y, colour); }
-		public void DrawText(string s, float x, float y, float z, uint colour, float scaleX, float scaleY) { Renderer.RecordText(s, x, y, colour); }
-		public void DrawText(string s, float x, float y, float z, uint colour, Vector2 scale) { Renderer.RecordText(s, x, y, colour); }
+		public void DrawText(string s, float x, float y, float z, uint colour, float scale) { Renderer.RecordText(s, x, y, colour, name); }
+		public void DrawText(string s, float x, float y, float z, uint colour, float scaleX, float scaleY) { Renderer.RecordText(s, x, y, colour, name); }
+		public void DrawText(string s, float x, float y, float z, uint colour, Vector2 scale) { Renderer.RecordText(s, x, y, colour, name); }
 
 		/// <summary>Text centred on (x, y); listed at its top left.</summary>
 		public void DrawCentredText(string s, float x, float y, float z, uint colour, Vector2 scale)
 		{
 			Vector2 e = GetTextExtents(s, scale);
-			Renderer.RecordText(s, x - e.X / 2, y - e.Y / 2, colour);
+			Renderer.RecordText(s, x - e.X / 2, y - e.Y / 2, colour, name);
 		}
 	}
 

@@ -20,6 +20,8 @@ namespace Tipper.Tests
 		public int EditorPort = 47000 + Environment.ProcessId % 1000;
 
 		public string[] Arguments = new string[0];
+		/// <summary>The machine's language setting the game starts under.</summary>
+		public string Locale = "C.UTF-8";
 
 		public GameRun Run(string input) { return Run(input, null, ""); }
 
@@ -35,6 +37,7 @@ namespace Tipper.Tests
 			};
 			psi.Environment["TIPPER_DOCUMENTS"] = Documents;
 			psi.Environment["TIPPER_EDITOR_PORT"] = EditorPort.ToString();
+			psi.Environment["LANG"] = psi.Environment["LC_ALL"] = Locale;
 			using (Process p = Process.Start(psi))
 			{
 				var err = p.StandardError.ReadToEndAsync();
