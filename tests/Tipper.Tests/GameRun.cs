@@ -105,13 +105,39 @@ namespace Tipper.Tests
 		public const string Next = "wait 300\ntap 608 464\nwait 60\n", Retry = "wait 300\ntap 352 464\nwait 400\n", Menu = "wait 300\ntap 480 464\nwait 300\n";
 
 		/// <summary>A save with medals on the first world's first stages, written by the game's own code.</summary>
-		public GameRun WithMedals(int stages)
+		public GameRun WithMedals(int stages) { return WithMedals(GameData.MedalType.Gold, (0, stages)); }
+
+		/// <summary>A save made by the game's own code, as edit leaves it.</summary>
+		public GameRun WithSave(Action<GameData> edit)
 		{
 			var data = new GameData();
-			for (int i = 0; i < stages; i++)
-				data.GetStageData(new GameData.StageID(0, i)).Medal = GameData.MedalType.Gold;
+			edit(data);
 			data.Save(Path.Combine(Documents, "Tipper.gamedata"));
 			return this;
 		}
+
+		/// <summary>A save with the medal on the first stages of each world named, as (world, stages).</summary>
+		public GameRun WithMedals(GameData.MedalType medal, params (int world, int stages)[] worlds)
+		{
+			return WithSave(data =>
+			{
+				foreach (var (world, stages) in worlds)
+					for (int i = 0; i < stages; i++)
+						data.GetStageData(new GameData.StageID(world, i)).Medal = medal;
+			});
+		}
+
+		/// <summary>Started through the tests' own launcher, with the store holding the pack's ticket.</summary>
+		public static GameRun WithPack()
+		{
+			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { "hold" } };
+		}
+
+		/// <summary>World select, from the main menu: a swipe to the next card.</summary>
+		public const string Swipe = "drag 480 185 300 185 10\nwait 90\n";
+		/// <summary>From the main menu: the pack restored at the Space card, then back on the main menu.</summary>
+		public const string RestorePack = Play + Swipe + Swipe + Swipe + "tap 150 417\nwait 200\ntap 480 272\nwait 60\ntap 740 417\nwait 150\n";
+		/// <summary>From a stage page: a stage bar (1 to 10), then its intro and tutorial passed.</summary>
+		public static string Stage(int n) { return string.Format("tap {0} {1}\nwait 450\ntap 480 272\nwait 90\n", (int)(94 + (n - 1) % 5 * 154.5), n <= 5 ? 100 : 440); }
 	}
 }
