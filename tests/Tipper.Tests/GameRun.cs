@@ -65,6 +65,9 @@ namespace Tipper.Tests
 		/// <summary>The telemetry log's lines.</summary>
 		public string Telemetry { get { string f = Path.Combine(Documents, "telemetry.log"); return File.Exists(f) ? File.ReadAllText(f) : ""; } }
 
+		/// <summary>The output cut at each screen listing: [1] is the first listing.</summary>
+		public string[] Screens { get { return Output.Split("--- screen ---"); } }
+
 		/// <summary>The last screen listing printed.</summary>
 		public string LastScreen
 		{

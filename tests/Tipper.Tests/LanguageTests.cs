@@ -22,7 +22,7 @@ namespace Tipper.Tests
 			Assert.Contains("text \"Einstellungen\"", run.LastScreen);
 			Assert.Equal("German", run.Saved("language"));
 			run.Run(ToMainMenu + "screen\n" + More + Language + "tap 740 417\nwait 120\nscreen\n");
-			Assert.Contains("text \"Spielen\"", run.Output.Split("--- screen ---")[1]);
+			Assert.Contains("text \"Spielen\"", run.Screens[1]);
 			Assert.Contains("text \"設定\" (240,108) FEFont_J", run.LastScreen);
 		}
 	}

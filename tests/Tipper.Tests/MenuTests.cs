@@ -23,7 +23,7 @@ namespace Tipper.Tests
 		{
 			var run = new GameRun().Run(ToMainMenu + Play + Play + "screen\ntap 250 150\nwait 60\nscreen\ntap 480 272\nwait 60\n"
 				+ "tap 866 480\nwait 60\nscreen\ntap 480 272\nwait 60\ntap 740 272\nwait 120\nscreen\n");
-			string[] screens = run.Output.Split("--- screen ---");
+			string[] screens = run.Screens;
 			for (int i = 1; i <= 10; i++)
 				Assert.Contains("text \"" + i + "\"", screens[1]);
 			Assert.Contains("Complete the stage before", screens[2]);
@@ -35,7 +35,7 @@ namespace Tipper.Tests
 		public void ChoosingStageOneGoesThroughTheLoadScreenToTheStage()
 		{
 			var run = new GameRun().Run(ToMainMenu + Play + Play + "tap 94 100\nwait 90\nscreen\nwait 120\nscreen\n");
-			Assert.Contains("Loading...", run.Output.Split("--- screen ---")[1]);
+			Assert.Contains("Loading...", run.Screens[1]);
 			Assert.Contains("text \"Stage 1\"", run.LastScreen);
 			Assert.Contains("model RedBall", run.LastScreen);
 		}
@@ -83,7 +83,7 @@ namespace Tipper.Tests
 		public void CreditsScrollByDragAndBackReturnsToMore()
 		{
 			var run = new GameRun().Run(ToMainMenu + More + Credits + "wait 180\nscreen\ndrag 480 400 480 100 10\nwait 2\nscreen\nwait 60\ntap 888 472\nwait 200\nscreen\n");
-			string[] screens = run.Output.Split("--- screen ---");
+			string[] screens = run.Screens;
 			Assert.DoesNotContain("Audio Direction", screens[1]);
 			Assert.Contains("Audio Direction", screens[2]);
 			Assert.Contains("\"Reset data\"", run.LastScreen);

@@ -11,7 +11,7 @@ namespace Tipper.Tests
 		public void TheIntroShowsTheTitleAndTheWelcomeWhichATapDismisses()
 		{
 			var run = new GameRun().Run(ToMainMenu + Play + Play + "tap 94 100\nwait 200\nscreen\nwait 200\nscreen\ntap 480 272\nwait 60\nscreen\n");
-			string[] screens = run.Output.Split("--- screen ---");
+			string[] screens = run.Screens;
 			Assert.Contains("text \"Stage 1\"", screens[1]);
 			Assert.Contains("text \"Jungle\"", screens[1]);
 			Assert.Contains("Welcome!", screens[2]);
@@ -31,7 +31,7 @@ namespace Tipper.Tests
 			Assert.Contains("Moves: 2", button.LastScreen);
 			var flick = new GameRun().Run(controls + "tap 740 127\nwait 120\ntap 800 417\nwait 120\n" + MoreBack + StageOne + slideRight
 				+ "tap 842 134\nwait 60\nscreen\nflick\nwait 60\nscreen\n");
-			Assert.Contains("Moves: 1", flick.Output.Split("--- screen ---")[1]);
+			Assert.Contains("Moves: 1", flick.Screens[1]);
 			Assert.Contains("Moves: 2", flick.LastScreen);
 		}
 
@@ -58,7 +58,7 @@ namespace Tipper.Tests
 			var next = new GameRun().Run(ToMainMenu + WinStageOne + Next + "wait 120\nscreen\n");
 			Assert.Contains("text \"Stage 2\"", next.LastScreen);
 			var menu = new GameRun().Run(ToMainMenu + WinStageOne + Menu + "screen\ntap 248 100\nwait 300\nscreen\n");
-			Assert.Contains("text \"Jungle\" (2", menu.Output.Split("--- screen ---")[1]);
+			Assert.Contains("text \"Jungle\" (2", menu.Screens[1]);
 			Assert.Contains("text \"Stage 2\"", menu.LastScreen);
 		}
 
@@ -66,7 +66,7 @@ namespace Tipper.Tests
 		public void ATipWithNoSlotBehindFailsAndRestartsABarrierStopsTheBallAndAnImmovableBarStays()
 		{
 			var fall = new GameRun().Run(ToMainMenu + StageOne + "tap 118 135\nwait 60\nscreen\ntap 480 272\nwait 200\nscreen\n");
-			Assert.Contains("Your ball fell out!", fall.Output.Split("--- screen ---")[1]);
+			Assert.Contains("Your ball fell out!", fall.Screens[1]);
 			Assert.Contains("Moves: 0", fall.LastScreen);
 			Assert.Contains("model RedBall (118,135)", fall.LastScreen);
 			var barrier = new GameRun().WithMedals(7).Run(ToMainMenu + Play + Play + "tap 403 440\nwait 400\ntap 480 272\nwait 60\n"
@@ -82,7 +82,7 @@ namespace Tipper.Tests
 		{
 			var run = new GameRun().Run(ToMainMenu + StageOne + "drag 118 127 842 127 40\nwait 60\ntap 930 30\nwait 60\nscreen\n"
 				+ "tap 736 272\nwait 60\nscreen\ntap 930 30\nwait 60\ntap 480 272\nwait 200\nscreen\ntap 930 30\nwait 60\ntap 224 272\nwait 300\nscreen\n");
-			string[] screens = run.Output.Split("--- screen ---");
+			string[] screens = run.Screens;
 			Assert.Contains("FE_play_icon.png", screens[1]);
 			Assert.Contains("Moves: 1", screens[2]);
 			Assert.DoesNotContain("FE_play_icon.png", screens[2]);

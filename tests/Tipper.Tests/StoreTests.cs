@@ -20,7 +20,7 @@ namespace Tipper.Tests
 		public void APurchaseEndsUnpaidAndTheWorldStaysLocked()
 		{
 			var run = new GameRun().Run(ToSpacePurchase);
-			Assert.Contains("\"Purchase\"", run.Output.Split("--- screen ---")[1]);
+			Assert.Contains("\"Purchase\"", run.Screens[1]);
 			Assert.Contains("\"Purchase\"", run.LastScreen);
 			Assert.DoesNotContain("Purchase complete.", run.LastScreen);
 			Assert.False(File.Exists(Path.Combine(run.Documents, "Tipper.gamedata1")));
@@ -30,7 +30,7 @@ namespace Tipper.Tests
 		public void APaidPurchaseUnlocksThePackSavesItAndAddsTheModeCards()
 		{
 			var run = Store("pay").Run(ToSpacePurchase + "tap 480 272\nwait 60\ntap 740 417\nwait 150\ndrag 480 185 300 185 10\nwait 90\nscreen\n");
-			Assert.Contains("Purchase complete.", run.Output.Split("--- screen ---")[2]);
+			Assert.Contains("Purchase complete.", run.Screens[2]);
 			Assert.Equal("1", run.Saved("DLC_Unlocked", 1));
 			Assert.Equal("1", run.Saved("DLC_Unlocked", 2));
 			Assert.Contains("text \"Stars\"", run.LastScreen);

@@ -13,13 +13,13 @@ namespace Tipper.Tests
 		public void ABombSwapExplodesItsBarsAndAFragileBarBreaksWhenItsMovesRunOut()
 		{
 			var bomb = new GameRun().WithMedals(Medal.Gold, (0, 10), (1, 5)).Run(Neon + Stage(6) + "screen\ndrag 94 118 94 426 40\nwait 60\ntap 94 432\nwait 150\nscreen\n");
-			Assert.Contains("Tipper_Bomb", bomb.Output.Split("--- screen ---")[1]);
+			Assert.Contains("Tipper_Bomb", bomb.Screens[1]);
 			Assert.Contains("Boom! The bomb took your ball", bomb.LastScreen);
 			Assert.DoesNotContain("Tipper_Bomb", bomb.LastScreen);
 			Assert.DoesNotContain("n_frontSlider", bomb.LastScreen);
 			var fragile = new GameRun().WithMedals(Medal.Gold, (0, 10), (1, 1)).Run(Neon + Stage(2)
 				+ "drag 118 127 263 127 30\nwait 60\nscreen\ndrag 263 127 408 127 30\nwait 60\nscreen\n");
-			Assert.Contains("n_destroySlider_1 (26", fragile.Output.Split("--- screen ---")[1]);
+			Assert.Contains("n_destroySlider_1 (26", fragile.Screens[1]);
 			Assert.DoesNotContain("n_destroySlider_1", fragile.LastScreen);
 			Assert.Matches("model RedBall \\([0-9]+,[6-9][0-9]{2}\\)", fragile.LastScreen);
 		}
@@ -46,7 +46,7 @@ namespace Tipper.Tests
 		{
 			var underwater = new GameRun().WithMedals(Medal.Gold, (0, 10), (1, 10)).Run(ToMainMenu + Play + Swipe + Swipe + Play + Stage(1)
 				+ "screen\ntap 94 110\nwait 60\nscreen\n");
-			Assert.Contains("model RedBall (94,110)", underwater.Output.Split("--- screen ---")[1]);
+			Assert.Contains("model RedBall (94,110)", underwater.Screens[1]);
 			Assert.Matches("model RedBall \\(-?[0-9]+,-[0-9]{3,}\\)", underwater.LastScreen);
 			var space = WithPack().Run(ToMainMenu + Play + Swipe + Swipe + Swipe + "tap 150 417\nwait 200\ntap 480 272\nwait 60\n" + Play + Stage(1)
 				+ "tap 118 135\nwait 60\nscreen\n");
@@ -58,7 +58,7 @@ namespace Tipper.Tests
 		{
 			var run = new GameRun().WithMedals(Medal.Gold, (0, 1)).Run(ToMainMenu + Play + Play + Stage(2) + ThreeMoves + "wait 300\nscreen\ntap 480 272\nwait 60\n"
 				+ Menu + "tap 866 480\nwait 150\ntap 248 100\nwait 60\nscreen\ntap 480 272\nwait 60\n" + Stage(1) + "wait 60\nscreen\n");
-			string[] screens = run.Output.Split("--- screen ---");
+			string[] screens = run.Screens;
 			Assert.Contains("Bonus stage unlocked!", screens[1]);
 			Assert.Contains("You have 2 gold medals.", screens[1]);
 			Assert.Contains("Win 4 gold medals in this world", screens[2]);
@@ -103,13 +103,13 @@ namespace Tipper.Tests
 		public void TimedStagesCountDownTimeTheRunAndRestartWhenTimeRunsOut()
 		{
 			var gold = WithPack().Run(ToMainMenu + RestorePack + Swipe + Swipe + Play + "tap 94 100\nwait 450\ntap 480 272\nwait 80\nscreen\nwait 200\nscreen\n" + TimedWin);
-			string[] screens = gold.Output.Split("--- screen ---");
+			string[] screens = gold.Screens;
 			Assert.Matches("text \"[123]\"", screens[1]);
 			Assert.Contains("text \"Time: \"", screens[2]);
 			Assert.Contains("quad FE_goldCoin_c.png (416,268 128x128)", gold.LastScreen);
 			Assert.Contains("quad FE_silverCoin_c.png (416,268 128x128)", WithPack().Run(TimedStage + "wait 900\n" + TimedWin).LastScreen);
 			var late = WithPack().Run(TimedStage + "wait 3000\nscreen\ntap 480 272\nwait 100\nscreen\n");
-			Assert.Contains("Out of time!", late.Output.Split("--- screen ---")[1]);
+			Assert.Contains("Out of time!", late.Screens[1]);
 			Assert.Matches("text \"[123]\"", late.LastScreen);
 		}
 
