@@ -14,7 +14,6 @@ namespace Sce.PlayStation.Core
 		public float Length() { return (float)Math.Sqrt(LengthSquared()); }
 		public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.X + b.X, a.Y + b.Y); }
 		public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.X - b.X, a.Y - b.Y); }
-		public static Vector2 operator -(Vector2 a) { return new Vector2(-a.X, -a.Y); }
 		public static Vector2 operator *(Vector2 a, float s) { return new Vector2(a.X * s, a.Y * s); }
 		public static Vector2 operator *(float s, Vector2 a) { return a * s; }
 		public override string ToString() { return string.Format("({0:0.###},{1:0.###})", X, Y); }

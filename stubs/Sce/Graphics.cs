@@ -3,8 +3,8 @@
 namespace Sce.PlayStation.Core.Graphics
 {
 	public enum PixelFormat { Rgba, Rgba4444, Luminance }
-	public enum TextureWrapMode { ClampToEdge, Repeat }
-	public enum EnableMode { Blend, DepthTest, CullFace }
+	public enum TextureWrapMode { ClampToEdge }
+	public enum EnableMode { Blend }
 	public enum VertexFormat { Float2, Float3, UByte4N }
 
 	/// <summary>The screen of the stand-in console: 960x544 pixels.</summary>
