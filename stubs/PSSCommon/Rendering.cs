@@ -19,7 +19,6 @@ namespace PSSCommon
 		public float R, G, B, A;
 		public Colour(float r, float g, float b, float a) { R = r; G = g; B = b; A = a; }
 		public static implicit operator Colour(Vector4 v) { return new Colour(v.X, v.Y, v.Z, v.W); }
-		public static implicit operator Vector4(Colour c) { return new Vector4(c.R, c.G, c.B, c.A); }
 	}
 
 	public static class Renderer

@@ -26,7 +26,7 @@ namespace PSSCommon
 	/// </summary>
 	public static class FileSystem
 	{
-		public static string DocumentsFolder
+		static string DocumentsFolder
 		{
 			get
 			{
