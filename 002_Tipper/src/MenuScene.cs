@@ -467,11 +467,14 @@ namespace Tipper
 				}
 			}
 			
-			// Mode 0 opens world select for the remembered world, and the other modes open the
-			// stage list of their own world.
+			// Mode 0 opens world select for the remembered world, or starts the first stage while
+			// stage (0,1) is still locked, and the other modes open the stage list of their own world.
 			if(gameMode == 0)
 			{
-				sliders[0].MenuCallback = new MenuCallback( GoToWorldSelect );
+				if(GameState.Current.IsStageAvailable(new GameData.StageID(0, 1)))
+					sliders[0].MenuCallback = new MenuCallback( GoToWorldSelect );
+				else
+					sliders[0].MenuCallback = new MenuCallback( StartGame );
 				sliders[0].LevelIndex.world_index = worldSelect;
 				sliders[0].LevelIndex.stage_index = 0;
 				sliders[0].Type = GameSlider.SliderType.Normal;

@@ -96,8 +96,8 @@ namespace Tipper.Tests
 		/// <summary>More: its bars, and Back, which saves.</summary>
 		public const string SettingsBar = "tap 185 127\nwait 120\n", ResetData = "tap 150 272\nwait 120\n",
 			Language = "tap 185 417\nwait 120\n", Credits = "tap 740 127\nwait 120\n", MoreBack = "tap 800 417\nwait 120\n";
-		/// <summary>From the main menu to the first world's stage 1, its welcome dismissed.</summary>
-		public const string StageOne = Play + Play + "tap 94 100\nwait 400\ntap 480 272\nwait 60\n";
+		/// <summary>From the main menu to the first world's stage 1, its welcome dismissed: while stage 2 is locked, Play starts it.</summary>
+		public const string StageOne = Play + "wait 280\ntap 480 272\nwait 60\n";
 		/// <summary>In stage 1: the back bar 5 cells right, a tap on the ball to tip it, the front bar 2 cells down.</summary>
 		public const string ThreeMoves = "drag 118 127 842 127 40\nwait 60\ntap 841 134\nwait 60\ndrag 866 118 866 430 40\nwait 400\n";
 		/// <summary>The same route in 7 moves: the back bar one cell at a time.</summary>
@@ -130,10 +130,10 @@ namespace Tipper.Tests
 			});
 		}
 
-		/// <summary>Started through the tests' own launcher, with the store holding the pack's ticket.</summary>
+		/// <summary>Started through the tests' own launcher, with the store holding the pack's ticket, and stage 1 won so that Play opens world select.</summary>
 		public static GameRun WithPack()
 		{
-			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { "hold" } };
+			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { "hold" } }.WithMedals(1);
 		}
 
 		/// <summary>World select, from the main menu: a swipe to the next card.</summary>

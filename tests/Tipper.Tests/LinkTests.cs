@@ -47,7 +47,7 @@ namespace Tipper.Tests
 				if (!f.Contains("World01_"))
 					File.Copy(f, to);
 			}
-			var run = new GameRun { Program = Path.Combine(copy, "Puzziball.dll") }.Run(ToMainMenu + Play + Play + "tap 94 100\nwait 400\n");
+			var run = new GameRun { Program = Path.Combine(copy, "Puzziball.dll") }.Run(ToMainMenu + Play + "wait 280\n");
 			Assert.Contains("Tipper Event=Crash Summary=Exception : No stage file for stage 0 found!", run.Telemetry);
 		}
 	}

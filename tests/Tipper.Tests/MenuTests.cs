@@ -9,9 +9,9 @@ namespace Tipper.Tests
 		[Fact]
 		public void WorldSelectSwipesToTheNextCardAndSaysWhyItIsLocked()
 		{
-			var run = new GameRun().Run(ToMainMenu + Play + "screen\ndrag 480 185 300 185 10\nwait 90\nscreen\n");
+			var run = new GameRun().WithMedals(1).Run(ToMainMenu + Play + "screen\ndrag 480 185 300 185 10\nwait 90\nscreen\n");
 			string first = run.Output.Substring(run.Output.IndexOf("--- screen ---"));
-			Assert.Contains("Stages complete: 0 of 10", first);
+			Assert.Contains("Stages complete: 1 of 10", first);
 			Assert.Contains("This world is part of the full pack.", first);
 			Assert.Matches("model neonThemeSliderBig \\((2[0-9]{2}),185\\)", run.LastScreen);
 			Assert.Contains("Complete every stage of the world", run.LastScreen);
@@ -21,20 +21,20 @@ namespace Tipper.Tests
 		[Fact]
 		public void StageSelectOpensStageOneAndExplainsTheLockedBars()
 		{
-			var run = new GameRun().Run(ToMainMenu + Play + Play + "screen\ntap 250 150\nwait 60\nscreen\ntap 480 272\nwait 60\n"
+			var run = new GameRun().WithMedals(1).Run(ToMainMenu + Play + Play + "screen\ntap 403 150\nwait 60\nscreen\ntap 480 272\nwait 60\n"
 				+ "tap 866 480\nwait 60\nscreen\ntap 480 272\nwait 60\ntap 740 272\nwait 120\nscreen\n");
 			string[] screens = run.Screens;
 			for (int i = 1; i <= 10; i++)
 				Assert.Contains("text \"" + i + "\"", screens[1]);
 			Assert.Contains("Complete the stage before", screens[2]);
 			Assert.Contains("Win 2 gold medals in this world", screens[3]);
-			Assert.Contains("Stages complete: 0 of 10", run.LastScreen);
+			Assert.Contains("Stages complete: 1 of 10", run.LastScreen);
 		}
 
 		[Fact]
-		public void ChoosingStageOneGoesThroughTheLoadScreenToTheStage()
+		public void PlayStartsANewPlayerOnStageOneThroughTheLoadScreen()
 		{
-			var run = new GameRun().Run(ToMainMenu + Play + Play + "tap 94 100\nwait 90\nscreen\nwait 120\nscreen\n");
+			var run = new GameRun().Run(ToMainMenu + Play + "screen\nwait 80\nscreen\n");
 			Assert.Contains("Loading...", run.Screens[1]);
 			Assert.Contains("text \"Stage 1\"", run.LastScreen);
 			Assert.Contains("model RedBall", run.LastScreen);

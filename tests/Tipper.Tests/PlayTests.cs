@@ -10,7 +10,7 @@ namespace Tipper.Tests
 		[Fact]
 		public void TheIntroShowsTheTitleAndTheWelcomeWhichATapDismisses()
 		{
-			var run = new GameRun().Run(ToMainMenu + Play + Play + "tap 94 100\nwait 200\nscreen\nwait 200\nscreen\ntap 480 272\nwait 60\nscreen\n");
+			var run = new GameRun().Run(ToMainMenu + Play + "wait 80\nscreen\nwait 200\nscreen\ntap 480 272\nwait 60\nscreen\n");
 			string[] screens = run.Screens;
 			Assert.Contains("text \"Stage 1\"", screens[1]);
 			Assert.Contains("text \"Jungle\"", screens[1]);
@@ -41,7 +41,7 @@ namespace Tipper.Tests
 			var run = new GameRun().Run(ToMainMenu + StageOne + SevenMoves + "wait 300\nscreen\n");
 			Assert.Contains("quad FE_bronzeCoin_c.png (416,268 128x128)", run.LastScreen);
 			Assert.Equal("Bronze", run.Saved("Medal", 2));
-			run.Run(ToMainMenu + WinStageOne + "wait 300\nscreen\n" + Retry + SevenMoves);
+			run.Run(ToMainMenu + Play + Play + Stage(1) + ThreeMoves + "wait 300\nscreen\n" + Retry + SevenMoves);
 			Assert.Contains("Perfect!", run.LastScreen);
 			for (int copy = 1; copy <= 2; copy++)
 			{

@@ -13,17 +13,17 @@ namespace Tipper.Tests
 
 		static GameRun Store(string answer)
 		{
-			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { answer } };
+			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { answer } }.WithMedals(1);
 		}
 
 		[Fact]
 		public void APurchaseEndsUnpaidAndTheWorldStaysLocked()
 		{
-			var run = new GameRun().Run(ToSpacePurchase);
+			var run = new GameRun().WithMedals(1).Run(ToSpacePurchase);
 			Assert.Contains("\"Purchase\"", run.Screens[1]);
 			Assert.Contains("\"Purchase\"", run.LastScreen);
 			Assert.DoesNotContain("Purchase complete.", run.LastScreen);
-			Assert.False(File.Exists(Path.Combine(run.Documents, "Tipper.gamedata1")));
+			Assert.Equal("0", run.Saved("DLC_Unlocked", 2));
 		}
 
 		[Fact]

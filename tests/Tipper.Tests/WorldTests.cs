@@ -32,7 +32,7 @@ namespace Tipper.Tests
 				+ "drag 697 127 407 127 40\nwait 60\ntap 557 123\nwait 700\nscreen\n");
 			Assert.Contains("Stage complete!", teleport.LastScreen);
 			Assert.Contains("text \"6\" (472,306)", teleport.LastScreen);
-			var door = WithPack().WithMedals(Medal.Gold, (5, 3)).Run(ToMainMenu + Play + Swipe + Swipe + Swipe + Swipe + Swipe
+			var door = WithPack().WithMedals(Medal.Gold, (0, 1), (5, 3)).Run(ToMainMenu + Play + Swipe + Swipe + Swipe + Swipe + Swipe
 				+ "tap 150 417\nwait 200\ntap 480 272\nwait 60\n" + Play + Stage(4)
 				+ "drag 262 127 407 127 40\nwait 60\ndrag 697 416 262 416 40\nwait 60\ndrag 248 426 248 272 40\nwait 60\ntap 262 133\nwait 100\n"
 				+ "tap 262 133\nwait 100\ntap 262 133\nwait 100\ntap 262 133\nwait 100\ndrag 248 272 248 580 40\nwait 60\ntap 248 432\nwait 100\n"
