@@ -246,12 +246,12 @@ namespace Tipper
 			UpdateLoading();
 			BallTubeRoll = new SoundEffect("/Application/Assets/Audio/SFX/Ball/Tubetransition_ballroll_", 1.0f, 0.9f, 1.1f, true);
 			BallTubeCorner = new SoundEffect("/Application/Assets/Audio/SFX/Ball/Tubetransition_cornerdrop_", 1.0f, 0.9f, 1.1f, true);
-			SwitchSound = new SoundEffect("/Application/Assets/Audio/SFX/Sliders/switch_lense_open.wav", 0.5f, 0.9f, 1.1f, false);
-			DoorSoundOpen = new SoundEffect("/Application/Assets/Audio/SFX/Sliders/switch_lense_close.wav", 0.5f, 0.9f, 1.1f, false);
+			SwitchSound = new SoundEffect("/Application/Assets/Audio/SFX/Sliders/switch.wav", 0.5f, 0.9f, 1.1f, false);
+			DoorSoundOpen = new SoundEffect("/Application/Assets/Audio/SFX/Sliders/switch_lense_open.wav", 0.5f, 0.9f, 1.1f, false);
 			// Limited to one playing instance so repeated triggers do not stack copies of the
 			// sound.
 			DoorSoundOpen.maxInstances = 1;
-			DoorSoundClose = new SoundEffect("/Application/Assets/Audio/SFX/Sliders/switch.wav", 0.5f, 0.9f, 1.1f, false);
+			DoorSoundClose = new SoundEffect("/Application/Assets/Audio/SFX/Sliders/switch_lense_close.wav", 0.5f, 0.9f, 1.1f, false);
 			// Limited to one playing instance for the same reason as the open sound.
 			DoorSoundClose.maxInstances = 1;
 			TeleportSoundOut = new SoundEffect("/Application/Assets/Audio/SFX/Sliders/Teleport_Leave.wav", 1.0f, 0.9f, 1.1f, false);

@@ -91,7 +91,7 @@ namespace Tipper
 			
 			String fn = "/Application/Assets/Theme_"+Assets.Level.Theme+"/Audio/BGM.mp3";
 			if( GameComplete )
-				fn = "Theme_WhiteRoom/Audio/WhiteRoom_Level3.mp3";
+				fn = "/Application/Assets/Theme_WhiteRoom/Audio/WhiteRoom_Level3.mp3";
 			
 			if( File.Exists( fn ) )
 			{

@@ -1436,6 +1436,7 @@ namespace Tipper
 								
 								Matrix4 mpp = sl.Matrix;
 								mpp.AxisW += new Vector3(0, 3, 0) * Time.FrameTime;
+								sl.Matrix = mpp;
 							}
 						}
 					}

@@ -488,7 +488,7 @@ namespace Tipper {
                 SliderSounds[1][GameSlider.SliderSounds.HitL].Volume = 1f;
                 SliderSounds[1][GameSlider.SliderSounds.HitR].Volume = 1f;
                 SliderSounds[0][GameSlider.SliderSounds.Break].Volume = 0f;
-                SliderSounds[0][GameSlider.SliderSounds.Break].Volume = 0f;
+                SliderSounds[1][GameSlider.SliderSounds.Break].Volume = 0f;
                 SliderSounds[0][GameSlider.SliderSounds.Crack].Volume = 0.7f;
                 SliderSounds[0][GameSlider.SliderSounds.Rumble].Volume = 1f;
                 // Only Underwater loads the tube-roll sound. For other themes
