@@ -130,11 +130,14 @@ namespace Tipper.Tests
 			});
 		}
 
-		/// <summary>Started through the tests' own launcher, with the store holding the pack's ticket, and stage 1 won so that Play opens world select.</summary>
-		public static GameRun WithPack()
+		/// <summary>Started through the tests' own launcher, whose store gives the answer named, with stage 1 won so that Play opens world select.</summary>
+		public static GameRun WithStore(string answer)
 		{
-			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { "hold" } }.WithMedals(1);
+			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { answer } }.WithMedals(1);
 		}
+
+		/// <summary>With the store holding the pack's ticket.</summary>
+		public static GameRun WithPack() { return WithStore("hold"); }
 
 		/// <summary>World select, from the main menu: a swipe to the next card.</summary>
 		public const string Swipe = "drag 480 185 300 185 10\nwait 90\n";

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Xunit;
 using static Tipper.Tests.GameRun;
 
@@ -10,11 +8,6 @@ namespace Tipper.Tests
 	{
 		const string ToSpacePurchase = ToMainMenu + Play + "drag 480 185 300 185 10\nwait 90\ndrag 480 185 300 185 10\nwait 90\n"
 			+ "drag 480 185 300 185 10\nwait 90\nscreen\ntap 150 417\nwait 200\nscreen\n";
-
-		static GameRun Store(string answer)
-		{
-			return new GameRun { Program = Path.Combine(AppContext.BaseDirectory, "StoreRun.dll"), Arguments = new[] { answer } }.WithMedals(1);
-		}
 
 		[Fact]
 		public void APurchaseEndsUnpaidAndTheWorldStaysLocked()
@@ -29,7 +22,7 @@ namespace Tipper.Tests
 		[Fact]
 		public void APaidPurchaseUnlocksThePackSavesItAndAddsTheModeCards()
 		{
-			var run = Store("pay").Run(ToSpacePurchase + "tap 480 272\nwait 60\ntap 740 417\nwait 150\ndrag 480 185 300 185 10\nwait 90\nscreen\n");
+			var run = WithStore("pay").Run(ToSpacePurchase + "tap 480 272\nwait 60\ntap 740 417\nwait 150\ndrag 480 185 300 185 10\nwait 90\nscreen\n");
 			Assert.Contains("Purchase complete.", run.Screens[2]);
 			Assert.Equal("1", run.Saved("DLC_Unlocked", 1));
 			Assert.Equal("1", run.Saved("DLC_Unlocked", 2));
@@ -40,7 +33,7 @@ namespace Tipper.Tests
 		[Fact]
 		public void AHeldTicketIsRestoredAtTheFirstCheck()
 		{
-			var run = Store("hold").Run(ToSpacePurchase);
+			var run = WithStore("hold").Run(ToSpacePurchase);
 			Assert.Contains("Your purchase has been restored.", run.LastScreen);
 			Assert.Contains("\"Play\"", run.LastScreen);
 		}
@@ -48,7 +41,7 @@ namespace Tipper.Tests
 		[Fact]
 		public void AFailingStoreShowsTheErrorAndUnlocksNothing()
 		{
-			var run = Store("fail").Run(ToSpacePurchase);
+			var run = WithStore("fail").Run(ToSpacePurchase);
 			Assert.Contains("The store could not be reached.", run.LastScreen);
 			Assert.Contains("\"Purchase\"", run.LastScreen);
 		}
