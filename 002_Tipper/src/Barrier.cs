@@ -122,15 +122,15 @@ namespace Tipper
 				}
 				
 				
-				float additive_sclae = Math.Min(1.0f, Math.Max(blocked[0], blocked[1])) * 2.0f * ((float)HSSystem.GenericPRNG.NextDouble() * 0.2f + 1.0f);
+				float additive_scale = Math.Min(1.0f, Math.Max(blocked[0], blocked[1])) * 2.0f * ((float)HSSystem.GenericPRNG.NextDouble() * 0.2f + 1.0f);
 				
 				RenderStateManager.SetAdditiveBlending();
 				Matrix4 mat3 = Matrix;
 				mat3.AxisW += Matrix.AxisY * -0.5f;
 				mat3.AxisW += Vector3.UnitZ * 1.6f;
-				mat3.AxisX *= 0.33f * additive_sclae;
-				mat3.AxisY *= 0.33f * additive_sclae;
-				mat3.AxisZ *= 0.33f * additive_sclae;
+				mat3.AxisX *= 0.33f * additive_scale;
+				mat3.AxisY *= 0.33f * additive_scale;
+				mat3.AxisZ *= 0.33f * additive_scale;
 				uint brightness = (uint)(Math.Max(blocked[0], blocked[1]) * 128);
 				uint col = 0xff000000 | brightness << 16 | brightness << 8 | brightness;
 				GameScene.Draw3DTexture(ref mat3, Common.GlowTextures[6], col);

@@ -1272,12 +1272,12 @@ namespace Tipper
 							StateTimer = -9999; resultsSoundEffect = 9999; prevMoveDisplay = 99999;
 						}
 						
-						// bishop_t follows the results animation, clamped to [-10, 0] at twice the
+						// results_t follows the results animation, clamped to [-10, 0] at twice the
 						// speed of real time. Its thresholds set when the ball gets parked, when
 						// the level pieces are removed, and how far the camera scrolls.
-						float bishop_t = Math.Max(-10, Math.Min(0, StateTimer*2));
+						float results_t = Math.Max(-10, Math.Min(0, StateTimer*2));
 						
-						if (bishop_t > -2.5f)
+						if (results_t > -2.5f)
 						{
 							foreach (Entity child in World.AllEntities)
 							{
@@ -1285,7 +1285,7 @@ namespace Tipper
 								{
 									Ball ball = (Ball)child;
 									
-									if (bishop_t > -1.0f)
+									if (results_t > -1.0f)
 									{
 										Matrix4 bmat = ball.Matrix;
 										bmat.AxisW = ball.firstExitTube.TargetPos + new Vector3(0, 2, 0);
@@ -1302,11 +1302,11 @@ namespace Tipper
 							}
 						}
 						
-						if (bishop_t < -1.25f)
+						if (results_t < -1.25f)
 						{
-							bishop_t = Math.Min(0, bishop_t + 1.5f);
+							results_t = Math.Min(0, results_t + 1.5f);
 							
-							bishop_t *= 0.5f;
+							results_t *= 0.5f;
 							
 							foreach (Entity child in World.AllEntities)
 							{
@@ -1324,7 +1324,7 @@ namespace Tipper
 								{
 									Ball ball = (Ball)child;
 									
-									if (bishop_t > -1.0f)
+									if (results_t > -1.0f)
 									{
 										Matrix4 bmat = ball.Matrix;
 										bmat.AxisW = ball.firstExitTube.TargetPos + new Vector3(0, 2, 0);
@@ -1338,11 +1338,11 @@ namespace Tipper
 								}
 							}
 							
-							bishop_t = Math.Max(-1, bishop_t);
+							results_t = Math.Max(-1, results_t);
 						}
 						else
 						{
-							bishop_t = 0;
+							results_t = 0;
 						}
 
 						if (StateTimer <= -3)
@@ -1416,10 +1416,10 @@ namespace Tipper
 							}
 						}
 						
-						bishop_t*=5;
+						results_t*=5;
 
-						Vector3 newlookTarget = levelOriginReal + new Vector3(0, bishop_t, 0);
-						Vector3 newlookEye = levelOriginReal + new Vector3(0, bishop_t, camDistReset);
+						Vector3 newlookTarget = levelOriginReal + new Vector3(0, results_t, 0);
+						Vector3 newlookEye = levelOriginReal + new Vector3(0, results_t, camDistReset);
 							
 						lookTarget = newlookTarget;
 						lookEye = newlookEye;
@@ -1662,25 +1662,25 @@ namespace Tipper
 			
 			if ((State == FlowState.Results) && (StateTimer <= 0))
 			{
-				float bishop_t = Math.Max(-10, Math.Min(0, StateTimer*2));
+				float results_t = Math.Max(-10, Math.Min(0, StateTimer*2));
 						
-				if (bishop_t < -1.5f)
+				if (results_t < -1.5f)
 				{
-					bishop_t += 1.5f;
-					bishop_t *= 0.5f;
-					bishop_t -= 1.5f;
+					results_t += 1.5f;
+					results_t *= 0.5f;
+					results_t -= 1.5f;
 					
 					Renderer.ClearColour = new Vector4(0, 0, 0, 1);
 				}
 				
 				Renderer.Context.Disable(EnableMode.Blend);
 				
-				Draw2DTexture(0, DisplayManager.MainDisplayHeight * (1+Math.Min(0, bishop_t+0.5f)), DisplayManager.MainDisplayWidth, -DisplayManager.MainDisplayHeight, ScreenCapture);
+				Draw2DTexture(0, DisplayManager.MainDisplayHeight * (1+Math.Min(0, results_t+0.5f)), DisplayManager.MainDisplayWidth, -DisplayManager.MainDisplayHeight, ScreenCapture);
 				Renderer.Context.Enable(EnableMode.Blend);
 				
 				Assets.Common.FEBarTextures[46].PSSTexture.SetWrap(TextureWrapMode.ClampToEdge);
 				
-				Draw2DTexture(0, DisplayManager.MainDisplayHeight * (1 + bishop_t), 
+				Draw2DTexture(0, DisplayManager.MainDisplayHeight * (1 + results_t), 
 					DisplayManager.MainDisplayWidth, DisplayManager.MainDisplayHeight * 2, Assets.Common.FEBarTextures[46]);
 				
 				RenderResultsScreen();
@@ -1781,16 +1781,16 @@ namespace Tipper
 				col = col << 24;
 				col |= 0x00FFFFFF;
 				
-				string[] fherasd;
+				string[] headingLines;
 				
 				if (GameMode == GameType.Timed)
-					fherasd = LocalisationManager.Translate("%RESULTS_YOUR_TIME%").Split('\n');
+					headingLines = LocalisationManager.Translate("%RESULTS_YOUR_TIME%").Split('\n');
 				else if (GameMode == GameType.Stars)
-					fherasd = LocalisationManager.Translate("%RESULTS_YOUR_STARS%").Split('\n');
+					headingLines = LocalisationManager.Translate("%RESULTS_YOUR_STARS%").Split('\n');
 				else
-					fherasd = LocalisationManager.Translate("%RESULTS_YOUR_MOVE_COUNT%").Split('\n');
+					headingLines = LocalisationManager.Translate("%RESULTS_YOUR_MOVE_COUNT%").Split('\n');
 				
-				string hdg1 = fherasd[0];
+				string hdg1 = headingLines[0];
 				Vector2 mcExtent = fontSmall.GetTextExtents(hdg1, 1, 1);
 				
 				float rbx = 0;
@@ -1863,9 +1863,9 @@ namespace Tipper
 				}
 				
 				
-				if (fherasd.Length > 1)
+				if (headingLines.Length > 1)
 				{
-					scale = Math.Min(scale, 136 / fontSmall.GetTextExtents(fherasd[1], 1, 1).X);
+					scale = Math.Min(scale, 136 / fontSmall.GetTextExtents(headingLines[1], 1, 1).X);
 					
 				}
 				
@@ -1876,9 +1876,9 @@ namespace Tipper
 				
 				ypos = rby;
 				hdg1 = "";
-				if (fherasd.Length > 1)
+				if (headingLines.Length > 1)
 				{
-					hdg1 = fherasd[1];
+					hdg1 = headingLines[1];
 					mcExtent = fontSmall.GetTextExtents(hdg1, scale2);
 					fontSmall.DrawText(hdg1, xpos - mcExtent.X, ypos, 0.01f, col, scale2);
 				}
@@ -2121,9 +2121,9 @@ namespace Tipper
 				if (BonusLevelUnlockedMedals > 0)
 				{
 					TutorialBox = new SpeechBubble(false);
-					string bbc = string.Format(LocalisationManager.Translate("%RESULTS_BONUS_UNLOCKED%"), BonusLevelUnlockedMedals);
+					string bonusText = string.Format(LocalisationManager.Translate("%RESULTS_BONUS_UNLOCKED%"), BonusLevelUnlockedMedals);
 	
-					TutorialBox.AddText(bbc.Split('\n'));
+					TutorialBox.AddText(bonusText.Split('\n'));
 				}
 			}
 			
@@ -2539,10 +2539,10 @@ namespace Tipper
 					float z = layer * -hsize;
 					
 					Barrier barrier = new Barrier();
-					Matrix4 mbh = Matrix4.Translation(new Vector3(x, y, z)) *
+					Matrix4 barrierMatrix = Matrix4.Translation(new Vector3(x, y, z)) *
 						Matrix4.RotationZ(Utils.Deg2Rad(-(layer == 1 ? 0 : 90)));
-					mbh.AxisW = mbh.AxisW + hsize*1*mbh.AxisX*0.5f;
-					barrier.Matrix = mbh;
+					barrierMatrix.AxisW = barrierMatrix.AxisW + hsize*1*barrierMatrix.AxisX*0.5f;
+					barrier.Matrix = barrierMatrix;
 					barrier.InFront = (layer == 0);
 					
 					World.Add(barrier);
@@ -2635,10 +2635,10 @@ namespace Tipper
 			entryTube = new EntryTube();
 			World.Add(entryTube);
 			
-			ExitTube jj = new ExitTube();
-			jj.Matrix = Matrix4.Translation(new Vector3(0, -4, -3.5f));
-			jj.RenderEnabled = true;
-			World.Add(jj);
+			ExitTube exitTube = new ExitTube();
+			exitTube.Matrix = Matrix4.Translation(new Vector3(0, -4, -3.5f));
+			exitTube.RenderEnabled = true;
+			World.Add(exitTube);
 			
 			GameSliderArrowLayer gal = new GameSliderArrowLayer();
 			gal.InFront = false;
@@ -2931,7 +2931,7 @@ namespace Tipper
 		
 		void RenderCurrentMoveCount()
 		{
-			SimpleFont fontSmall = Assets.Common.MainFont;
+			SimpleFont fontMain = Assets.Common.MainFont;
 			
 			string text;
 			
@@ -2949,7 +2949,7 @@ namespace Tipper
 			else if (GameMode == GameType.Timed)
 			{
 				text = string.Format(LocalisationManager.Translate("%LEVEL_TIMER%"), "");
-				x_off += fontSmall.GetTextExtents(string.Format(LocalisationManager.Translate("%LEVEL_TIMER%"), GetTimerValueAsString(TimeTargets[0])), 1, 1).X;
+				x_off += fontMain.GetTextExtents(string.Format(LocalisationManager.Translate("%LEVEL_TIMER%"), GetTimerValueAsString(TimeTargets[0])), 1, 1).X;
 			
 				if (State == FlowState.Failed)
 				colRed = 0xFF0000FF;
@@ -2959,21 +2959,21 @@ namespace Tipper
 				text = string.Format(LocalisationManager.Translate("%LEVEL_MOVE_COUNT%"), MoveCount.ToString());
 			}
 			
-			Vector2 tsize = fontSmall.GetTextExtents(text, 1, 1);
+			Vector2 tsize = fontMain.GetTextExtents(text, 1, 1);
 
 			
 			x_off += ws.leftBar;
 			y_off += ws.leftBar;
 			base_y_off += ws.topBar;
 			
-			fontSmall.DrawText(text, y_off, base_y_off, 0.01f, colRed, 1, 1);
+			fontMain.DrawText(text, y_off, base_y_off, 0.01f, colRed, 1, 1);
 			
 			if (GameMode == GameType.Timed)
 			{
 				text = GetTimerValueAsString(PlayTimeElapsed_ms);
-				tsize = fontSmall.GetTextExtents(text, 1, 1);
+				tsize = fontMain.GetTextExtents(text, 1, 1);
 				
-				fontSmall.DrawText(text, x_off - tsize.X, base_y_off, 0.01f, colRed, 1, 1);
+				fontMain.DrawText(text, x_off - tsize.X, base_y_off, 0.01f, colRed, 1, 1);
 				
 				text = string.Format("/{0}", GetTimerValueAsString(TimeTargets[0]));
 				colRed = 0xFFE0E0E0;

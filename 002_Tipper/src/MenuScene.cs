@@ -279,9 +279,9 @@ namespace Tipper
 			// UpdateGameModeSliders and AutoSlideOtherOnTap rewrite sliders[0] as the play button.
 			for(int i = 0; i < 2; i++)
 			{
-				float row = i * 4.0f;
-				float col = -2.0f;
-				Matrix4 m = Matrix4.Translation(row, col, -1);
+				float col = i * 4.0f;
+				float row = -2.0f;
+				Matrix4 m = Matrix4.Translation(col, row, -1);
 				to_add = new MenuSlider(m);
 				sliders.Add(to_add);
 				

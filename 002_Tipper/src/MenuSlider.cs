@@ -515,14 +515,14 @@ namespace Tipper
                         }
                     }
 
-                    foreach(string wtf in wordWrap)
+                    foreach(string line in wordWrap)
                     {
-                        if(wtf != null)
+                        if(line != null)
                         {
-                            Assets.Common.SmallFont.DrawCentredText(wtf,
+                            Assets.Common.SmallFont.DrawCentredText(line,
                                 textPosition.X,
                                 textPosition.Y, 0.01f, 0xFFFFFFFF, Vector2.One);
-                            textPosition.Y += Assets.Common.SmallFont.GetTextExtents(wtf).Y;
+                            textPosition.Y += Assets.Common.SmallFont.GetTextExtents(line).Y;
                         }
                     }
                 }
