@@ -758,13 +758,13 @@ namespace Tipper
         public static uint ModulateU32Light(uint col, float l)
         {
             uint b = (col) & 0xFF;
-            b = (uint)((float)b * (float)l) & 0xFF;
+            b = (uint)((float)b * l) & 0xFF;
 
             uint g = (col >> 8) & 0xFF;
-            g = (uint)((float)g * (float)l) & 0xFF;
+            g = (uint)((float)g * l) & 0xFF;
 
             uint r = (col >> 16) & 0xFF;
-            r = (uint)((float)r * (float)l) & 0xFF;
+            r = (uint)((float)r * l) & 0xFF;
 
             return (col & 0xFF000000) | b | (g << 8) | (r << 16);
         }

@@ -148,9 +148,7 @@ namespace Tipper
 
         public override bool Tip()
         {
-            bool result = base.Tip ();
-
-            return result;
+            return base.Tip ();
         }
 
         public void Explode()

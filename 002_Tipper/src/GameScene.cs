@@ -2370,8 +2370,7 @@ namespace Tipper
 		
 		public void LoadStage(string filename, bool for_retry)
 		{
-			string[] asf = System.IO.File.ReadAllLines(filename);
-			LoadStage(asf, for_retry);
+			LoadStage(System.IO.File.ReadAllLines(filename), for_retry);
 		}
 		
 		void PlaceNewBallInSlot(Ball ball, bool in_front)
@@ -2452,7 +2451,7 @@ namespace Tipper
 					GameSlider slider = new GameSlider();
 					slider.Matrix = Matrix4.Translation(new Vector3(x, y, z)) *
 						Matrix4.RotationZ(Utils.Deg2Rad(-dir));
-					slider.SetLength((int)pattern.Length);
+					slider.SetLength(pattern.Length);
 					slider.InFront = (layer == 0);
 					
 					if ((GameMode == GameType.Normal) && (GameParams.StageIndex.world_index == 0) && (GameParams.StageIndex.stage_index < 5))

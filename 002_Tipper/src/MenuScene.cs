@@ -672,8 +672,7 @@ namespace Tipper
 
 		private Vector3 GetWorldSelectSliderPos( int world_index )
 		{
-			Vector3 ret = new Vector3((world_index - worldSelect) * 5 + 1, 0.1f, -1);
-			return ret;
+			return new Vector3((world_index - worldSelect) * 5 + 1, 0.1f, -1);
 		}
 
 		/// <summary>
@@ -1327,7 +1326,7 @@ namespace Tipper
 			for(int i = 0; i < 4; i++)
 			{
 				// i/3 puts the first three sliders in column 0 and the fourth in column 4.
-				tmp = new MenuSlider(Matrix4.Translation( (float)((int)(i / 3)) * 4, (float)(-(i % 3)), -1 ));
+				tmp = new MenuSlider(Matrix4.Translation( (float)(i / 3) * 4, (float)(-(i % 3)), -1 ));
 				sliders.Add(tmp);
 				
 				tmp.SetLength(((i < 3) ? 3 : 2));
@@ -1390,7 +1389,7 @@ namespace Tipper
 				percent *= 4; //So it matches up with the number line slider
 				percent -= percent % 0.5f;
 				
-				tmp = new MenuSlider(Matrix4.Translation( (float)percent, (float)(-i), -1 ));
+				tmp = new MenuSlider(Matrix4.Translation( percent, (float)(-i), -1 ));
 				sliders.Add(tmp);
 				sliders[i].SetLength(2);
 				sliders[i].InFront = false;
@@ -1419,7 +1418,7 @@ namespace Tipper
 			// volume sliders from being dragged past 0–4.
 			for(int i = 0; i < 4; i++)
 				{
-				tmp = new MenuSlider(Matrix4.Translation( (float)((int)(i % 2 ) ) * 7 - 1, (float)(-(int)(i / 2)), -1 ));
+				tmp = new MenuSlider(Matrix4.Translation( (float)(i % 2) * 7 - 1, (float)(-(i / 2)), -1 ));
 				sliders.Add(tmp);
 				tmp.InFront = false;
 				tmp.Invisible = true;
