@@ -46,8 +46,8 @@ namespace Tipper {
 			// bleeding in; frame 2 spans u from 0.25 to 0.375 minus the inset.
 			float halfTexelWidth = (0.5f / tex.Width);
 			float halfTexelHeight = (0.5f / tex.Height);
-			float u0 = animFrame * (1.0f / 8.0f) + halfTexelWidth;
-			float u1 = (animFrame + 1) * (1.0f / 8.0f) - halfTexelWidth;
+			float u0 = animFrame * (1.0f / numAnimFrames) + halfTexelWidth;
+			float u1 = (animFrame + 1) * (1.0f / numAnimFrames) - halfTexelWidth;
 			Vector2 topLeft = new Vector2(u0, halfTexelHeight);
 			Vector2 bottomRight = new Vector2(u1, 1.0f - halfTexelHeight);
 			// Additive blending with depth writes off keeps the blast from occluding what is

@@ -100,7 +100,7 @@ namespace Tipper
 		
 		public GameData()
 		{
-			for(int x=0; x<(int)Themes.Length*20; x++)
+			for(int x=0; x<Themes.Length*Settings.MaxStagesPerWorld; x++)
 				Stage[x] = new StageData();
 		}
 		
@@ -213,7 +213,7 @@ namespace Tipper
 		public StageData GetStageData(StageID stage_index)
 		{
 			if(IsStageIDValid(stage_index))
-				return Stage[stage_index.world_index * 20 + stage_index.stage_index];
+				return Stage[stage_index.world_index * Settings.MaxStagesPerWorld + stage_index.stage_index];
 			else
 				return null;
 		}

@@ -396,7 +396,7 @@ namespace Tipper
 					// one cell. The +100 keeps negative positions positive before the %, because
 					// the C# % keeps the sign. Tipping is refused while any slider sits between
 					// 0.2 and 0.8 of a cell, that is, between slots.
-					float pos = Vector3.Dot(slider.Matrix.ColumnX.Xyz, slider.Matrix.ColumnW.Xyz) / 1.0f;
+					float pos = Vector3.Dot(slider.Matrix.ColumnX.Xyz, slider.Matrix.ColumnW.Xyz) / Settings.GridCellSize;
 					pos = ((pos + 100) % 1.0f);
 					
 					if ((pos > 0.2f) && (pos < 0.8f))
@@ -1119,7 +1119,7 @@ namespace Tipper
 														// 0.1 of a whole cell. In that case the ball lines
 														// up with the exit, and the slider is not caught
 														// mid-slide.
-														if (Math.Abs((sl1.Matrix.AxisW.X/1.0f) % 1.0f - 0.5f) > 0.4f)
+														if (Math.Abs((sl1.Matrix.AxisW.X/Settings.GridCellSize) % 1.0f - 0.5f) > 0.4f)
 														{
 															pushFreeze = true;
 														}

@@ -190,7 +190,7 @@ namespace Tipper
 			
 			// Each LoadCount step turns the icon 30 degrees, so 12 steps make a full turn. Alpha
 			// rises by 40 per step and is clamped to 255 from step 7 (280).
-			float angle = ( (LoadCount % 12) * 3.14159265f ) / 6.0f;
+			float angle = ( (LoadCount % 12) * PhysicsConstants.Pi ) / 6.0f;
 			
 			uint alpha = Math.Min( (uint)(LoadCount*40), 255u )<<24;
 			

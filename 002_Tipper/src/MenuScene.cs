@@ -600,7 +600,7 @@ namespace Tipper
 					int[] bonus_levels_awarded = new int[5];
 					int bonus_levels = 0;
 					
-					for(int j = 0; j < 20; j++)
+					for(int j = 0; j < Settings.MaxStagesPerWorld; j++)
 					{
 						GameData.StageID stage_id = new GameData.StageID(i, j);
 						if(GameData.IsStageIDValid(stage_id))
